@@ -1,0 +1,6 @@
+namespace AlgoFoundation
+{
+    public enum ManufacturerList { Macronix }
+
+    public record AlgoVersioning(string FpgaImage);
+}
