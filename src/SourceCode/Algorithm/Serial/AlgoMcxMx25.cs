@@ -107,13 +107,14 @@ namespace AlgoMcxMx25
         SQspiCommandParameters readCommand, SQspiCommandParameters programCommand)
         : AlgoRegionBase(name, numPages, metaData, fpgaApi, settings, readCommand, programCommand)
     {
-        public override bool Program(byte[] data) => InSecuredOtp(() => base.Program(data));
+        public override bool Program(byte[] data) => InSecuredOtp(() => base.Program(data), false);
 
-        public override byte[] Read(int length) => InSecuredOtp(() => base.Read(length));
+        public override byte[] Read(int length) => InSecuredOtp(() => base.Read(length), Array.Empty<byte>());
 
-        private T InSecuredOtp<T>(Func<T> access)
+        private T InSecuredOtp<T>(Func<T> access, T failed)
         {
-            Send(0xB1);
+            if (!Send(0xB1))
+                return failed;
             var result = access();
             Send(0xC1);
             return result;
