@@ -45,7 +45,7 @@ namespace AlgoMcxMx25x33F
             InitTimeoutMs = 3000;
 
             ClockSpeed = ClockFrequency.Clock9;
-            BusyTimeoutMs = (uint)500;
+            BusyTimeoutMs = 500;
 
             FootNotes = "Device Register Information:";
             FootNotes += "\r\nStatus Register:\r\n  Bit        Name                            Settings";
@@ -78,7 +78,7 @@ namespace AlgoMcxMx25x33F
             AdapterIds = CreateAdapterListFromAdapterString(AdapterListString);
             PartNames = CreatePartNamesListFromPartNamesString(PartNamesString);
 
-            this.FpgaApiV04 = FpgaApi as AlgoFpgaApiv04;
+            FpgaApiV04 = FpgaApi as AlgoFpgaApiv04;
 
             //********************* QSPI commands ********************/
             var readDataFifoDualCommand = new SQspiCommandParameters(
@@ -119,8 +119,8 @@ namespace AlgoMcxMx25x33F
                 BlankState = BlankState,
                 OtpPageSize = 0x100,
                 StatusRegisterMask = (byte)(SrwpBitEnabled ? 0xFC : 0x7C),
-                ConfigurationRegisterMask = (byte)0x08,
-                SecurityRegisterMask = (byte)0x02,
+                ConfigurationRegisterMask = 0x08,
+                SecurityRegisterMask = 0x02,
 
             };
             Parameters = parameters;
@@ -206,7 +206,7 @@ namespace AlgoMcxMx25x33F
                 Parameters.JobOperation = job == 0 ? JobOperation.SETUP : JobOperation.FINISH;
                 var bce = Convert.ToInt32(JobBceProcessEnum);
 
-                if (PreRegionOperations[0]!.Enabled)
+                if (PreRegionOperations[0].Enabled)
                     queue.Enqueue(new DriverOperation(DriverOperationType.ContextOperation, PreRegionOperations[0]));
                 if (Parameters.JobOperation == JobOperation.SETUP)
                 {
