@@ -103,7 +103,7 @@ namespace AlgoMcxMx25x33F
                 polling_quad_read: 6,
                 polling_quad_feature: 0xFC);
 
-            var parameters = new AlgoMx25AlgorithmSettings(this)
+            Parameters = new AlgoMx25AlgorithmSettings(this)
             {
                 DutId = DutId,
                 PageSize = PageSize,
@@ -123,7 +123,6 @@ namespace AlgoMcxMx25x33F
                 SecurityRegisterMask = 0x02,
 
             };
-            Parameters = parameters;
 
             //********************* FlashCrc32 ********************/
             IDictionary<string, string> flashMetaData = new Dictionary<string, string>();
