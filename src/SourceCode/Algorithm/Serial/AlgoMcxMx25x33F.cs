@@ -218,11 +218,11 @@ namespace AlgoMcxMx25x33F
                 if (enabledRegions != null && enabledRegions.Contains((int)Regions.Flash))
                 {
                     if (bce == 4)
-                        queue.Enqueue(new DriverOperation(DriverOperationType.EnterRelockMode, null, new int[1]));
+                        queue.Enqueue(new DriverOperation(DriverOperationType.EnterRelockMode, null, new[] { (int)Regions.Flash }));
                     if (bce == 4 || bce == 3 || bce == 1)
                         queue.Enqueue(new DriverOperation(DriverOperationType.MethodOperation, EraseOperation));
                     if (bce == 4 || bce == 3 || bce == 2)
-                        queue.Enqueue(new DriverOperation(DriverOperationType.EnterOtpMode, null, new int[1]));
+                        queue.Enqueue(new DriverOperation(DriverOperationType.EnterOtpMode, null, new[] { (int)Regions.Flash }));
                 }
                 if (enabledRegions != null && enabledRegions.Length > 0)
                 {
